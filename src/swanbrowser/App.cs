@@ -22,6 +22,8 @@ namespace swanbrowser {
 		private bool smpClientWaitFinished = false;
 		private string navigatePage = "";
 		private object logLockObj = new object();
+		// The loopback port that the SMP client answers the status request (GET) to.
+		private const int SMP_STATUS_PORT = 4447;
 
 		protected virtual void Dispose(bool disposing) {
 			if (disposing) {
@@ -387,6 +389,41 @@ namespace swanbrowser {
 			} catch (System.Exception e) {
 				Program.Log("DocumentComplete exception: " + e.Message);
 			}
+		}
+
+
+		public void Run() {
+			this.waitingDlg = new Form1();
+			createIE();
+			checkIEInitialize();
+			this.waitingDlg.ShowDialog();
+			if (this.ieObject == null) {
+				MessageBox.Show("Internet Explorer を起動できません" + Environment.NewLine + this.exceptionMessage, "ERROR");
+				return;
+			}
+
+			this.udpReceive = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, SMP_STATUS_PORT));
+			this.ieObject.BeforeNavigate2 += new SHDocVw.DWebBrowserEvents2_BeforeNavigate2EventHandler(this.BeforeNavigate);
+			this.ieObject.NavigateComplete2 += new SHDocVw.DWebBrowserEvents2_NavigateComplete2EventHandler(this.NavigateComplete);
+			this.ieObject.DocumentComplete += new SHDocVw.DWebBrowserEvents2_DocumentCompleteEventHandler(this.DocumentComplete);
+			this.ieObject.OnQuit += new SHDocVw.DWebBrowserEvents2_OnQuitEventHandler(this.OnQuit);
+			this.ieObject.Width = Program.windowWidth;
+			this.ieObject.Height = Program.windowHeight;
+			this.ieObject.AddressBar = Program.useAddressBar;
+			this.ieObject.Visible = true;
+			object empty = null;
+			this.ieObject.Navigate(Program.startPage, ref empty, ref empty, ref empty, ref empty);
+
+			while (this.endFlag == false) {
+				Application.DoEvents();
+				if (this.smpClientWaitMode && SearchSMPWindow() && CheckSmpStatus()) {
+					this.smpClientWaitMode = false;
+					this.smpClientWaitFinished = true;
+					this.ieObject.Navigate(this.navigatePage, ref empty, ref empty, ref empty, ref empty);
+				}
+				Thread.Sleep(50);
+			}
+			StopSmpProcess();
 		}
 
 
