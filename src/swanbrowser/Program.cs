@@ -53,10 +53,10 @@ namespace swanbrowser
             // Settings are applied in order, so a key in the profile config overrides the same key
             // in the config beside the program, which overrides the defaults; a missing file
             // leaves earlier values untouched.
+            // getConfigFileName also sets logDir, so it is called before the first config is read.
+            string profileConfig = getConfigFileName();
             ReadConfig(Application.StartupPath + "\\" + CFG_FILE);
-            // This call also sets logDir, so any Log call made while the first config is read
-            // writes to a path with no directory part.
-            ReadConfig(getConfigFileName());
+            ReadConfig(profileConfig);
 
             SetGatewayAddress();
 
@@ -192,6 +192,7 @@ namespace swanbrowser
             startRemoteDesktop = false;
             wolRemoteDesktop = false;
             autoRdpAddress = null;
+            javaConsoleFileName = "";
             setRDPWindowFocus = true;
             useDebugLog = false;
         }
@@ -236,9 +237,8 @@ namespace swanbrowser
                 string line;
                 while ((line = sr.ReadLine()) != null)
                 {
-                    // Splitting on every '=' means a value containing '=' is cut at its first '=';
-                    // only "option" takes the whole remainder.
-                    string[] s = line.Split(new Char[] { '=' });
+                    // The key ends at the first '='; the value is the whole remainder.
+                    string[] s = line.Split(new Char[] { '=' }, 2);
 
                     // A line without '=' still gives s[0]; a known key with no '=' throws on s[1],
                     // which ends reading of the rest of that file.
