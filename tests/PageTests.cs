@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -20,13 +21,6 @@ namespace swanbrowser.Tests {
 		static void Completed(App app, HtmlPage page, string url) {
 			object u = url;
 			app.DocumentComplete(page, ref u);
-		}
-
-		static string LogTo() {
-			Reach.InitialSetting();
-			Program.useDebugLog = true;
-			Program.logDir = Path.GetTempPath() + Guid.NewGuid() + "-";
-			return Program.logDir + Program.LOG_FILE;
 		}
 
 		[Fact]
@@ -65,8 +59,8 @@ namespace swanbrowser.Tests {
 				HtmlPage ea = new HtmlPage("<span id=\"config_string\"> cfg1 </span>");
 				Completed(app, ea, "https://host/ea-exclient.html");
 				Reach.Set(app, "udpReceive", new UdpClient(new IPEndPoint(IPAddress.Loopback, 4447)));
-				Thread.Sleep(1000);
-				Assert.True((bool)Reach.Call(app, "CheckSmpStatus"));
+				// Asked again until the stand-in listens, as App.Run's loop does.
+				Assert.Contains(true, Enumerable.Range(0, 5).Select(ix => (bool)Reach.Call(app, "CheckSmpStatus")));
 
 				Program.javaConsoleFileName = Path.GetTempFileName();
 				Completed(app, ea, "https://host/ea-exclient.html");
@@ -95,7 +89,10 @@ namespace swanbrowser.Tests {
 
 		[Fact]
 		public void WolPageRefusesHostWithBlankAndIsLeftAloneWithoutWolrdp() {
-			string log = LogTo();
+			Reach.InitialSetting();
+			Program.useDebugLog = true;
+			Program.logDir = Path.GetTempPath() + Guid.NewGuid() + "-";
+			string log = Program.logDir + Program.LOG_FILE;
 			HtmlPage page = new HtmlPage("<div id=\"wol_data\">host name</div>");
 			Completed(new App(), page, "https://host/wolboot.html");
 			Assert.DoesNotContain("wolboot page", File.ReadAllText(log));
