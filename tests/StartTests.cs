@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace swanbrowser.Tests {
 	public class StartTests {
@@ -23,6 +26,25 @@ namespace swanbrowser.Tests {
 			Assert.Equal(700, Program.windowHeight);
 			Assert.False(Program.useAddressBar);
 			Assert.Equal("C:\\コンソール.txt", Program.javaConsoleFileName);
+		}
+
+		[Fact]
+		public void StartEndsCleanlyWhileAnotherInstanceHoldsTheMutex() {
+			Environment.SetEnvironmentVariable("ComSpec", Path.Combine(Reach.Root, "stubs/cmd"));
+			ManualResetEvent held = new ManualResetEvent(false), done = new ManualResetEvent(false);
+			new Thread(() => { Mutex other = new Mutex(true, Program.MUTEX_NAME); held.Set(); done.WaitOne(); other.ReleaseMutex(); }).Start();
+			held.WaitOne();
+			Exception error = null;
+			Thread main = new Thread(() => { try { Reach.Call(typeof(Program), "Main"); } catch (Exception e) { error = e.InnerException; } });
+			main.SetApartmentState(ApartmentState.STA);
+			main.Start();
+			// IE can't be created here, so after its 180 tries (3 minutes) the program shows its error, closed here as a user would.
+			while (!main.Join(1000)) {
+				foreach (Form f in Application.OpenForms.Cast<Form>().ToArray().Where(f => f.Text == "ERROR"))
+					f.BeginInvoke(new Action(f.Close));
+			}
+			done.Set();
+			Assert.Null(error);
 		}
 
 		[Fact]

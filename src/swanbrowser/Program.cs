@@ -41,9 +41,10 @@ namespace swanbrowser
         [STAThread]
         static void Main()
         {
-            // The mutex is created already owned; Main releases it only after app.Run returns, so
-            // an exception in between leaves it unreleased.
-            smpClientCheck = new Mutex(true, MUTEX_NAME);
+            // The mutex is owned only when this instance created it (another instance may hold it);
+            // Main releases it only after app.Run returns, so an exception in between leaves it unreleased.
+            bool mutexOwned;
+            smpClientCheck = new Mutex(true, MUTEX_NAME, out mutexOwned);
             logLockObj = new object();
 
             Application.EnableVisualStyles();
@@ -67,7 +68,8 @@ namespace swanbrowser
             app.Run();
 
             Log("app.Main finished");
-            smpClientCheck.ReleaseMutex();
+            if (mutexOwned)
+                smpClientCheck.ReleaseMutex();
             smpClientCheck.Close();
         }
 
