@@ -233,9 +233,10 @@ namespace swanbrowser
 
         static private void ReadConfig(string conf_file)
         {
+            StreamReader sr = null;
             try
             {
-                StreamReader sr = new StreamReader(conf_file, System.Text.Encoding.GetEncoding("Shift_JIS"));
+                sr = new StreamReader(conf_file, System.Text.Encoding.GetEncoding("Shift_JIS"));
                 string line;
                 while ((line = sr.ReadLine()) != null)
                 {
@@ -319,8 +320,6 @@ namespace swanbrowser
 
                 }
 
-                sr.Close();
-
             }
             catch (Exception e) 
             {
@@ -328,6 +327,11 @@ namespace swanbrowser
                 Log("ReadConfig: " + conf_file + " not found");
                 Log("Exception: " + e.Message);
                 Console.WriteLine("ReadConfig  no file");
+            }
+            finally
+            {
+                if (sr != null)
+                    sr.Close();
             }
 
         }
