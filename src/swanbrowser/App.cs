@@ -279,6 +279,7 @@ namespace swanbrowser {
 			System.Net.Sockets.UdpClient udpClient = new System.Net.Sockets.UdpClient();
 			byte[] contents = Encoding.ASCII.GetBytes(udpMsg);
 			udpClient.Send(contents, contents.Length, "127.255.255.254", 4446);
+			udpClient.Close();
 		}
 
 
@@ -287,6 +288,7 @@ namespace swanbrowser {
 			System.Net.Sockets.UdpClient udpClient = new System.Net.Sockets.UdpClient();
 			byte[] contents = Encoding.ASCII.GetBytes(udpMsg);
 			udpClient.Send(contents, contents.Length, "127.255.255.254", 4446);
+			udpClient.Close();
 			Program.Log("CheckSmpStatus --- send");
 			int st = 0;
 			for (int ix = 0; 10 > ix; ix++) {
