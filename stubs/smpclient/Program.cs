@@ -11,10 +11,11 @@ namespace smpclient {
 		const int STATUS_PORT = 4447;
 
 		static void Main(string[] args) {
+			// Bound before the args line, so whoever sees that line can send to it.
+			UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.255.255.254"), 4446));
 			Console.WriteLine("args: " + string.Join(" ", args));
 			// Connected (not 0) once a config was handed over on the command line.
 			int status = (0 < args.Length) ? 1 : 0;
-			UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Parse("127.255.255.254"), 4446));
 			while (true) {
 				IPEndPoint ep = null;
 				string msg = Encoding.ASCII.GetString(udp.Receive(ref ep));
