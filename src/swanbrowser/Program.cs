@@ -215,7 +215,7 @@ namespace swanbrowser
                 for (int i = 0; i < Ary.Length; i++)
                 {
                     // The key is repeated every 8 bytes (i & 7).
-                    Ary[i] = (byte)((byte)Ary[i] ^ (byte)cryptKey[(i & 7)]);
+                    Ary[i] = (byte)(Ary[i] ^ cryptKey[i & 7]);
                 }
                 dec_str = System.Text.Encoding.ASCII.GetString(Ary);
             }
