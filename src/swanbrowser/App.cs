@@ -160,11 +160,8 @@ namespace swanbrowser {
 			Program.Log("SearchSMPWindow");
 			foreach (Process ps in Process.GetProcesses())
 			{
-				String filename = "";
-				String wname = "";
-
-				wname = ps.MainWindowTitle;
-				filename = ps.ProcessName;
+				String wname = ps.MainWindowTitle;
+				String filename = ps.ProcessName;
 				if (0 == string.Compare(filename, "java", true) || 0 == string.Compare(filename, "javaw", true)) {
 					if (0 == string.Compare(wname, "SWANBrowser status", true)) {
 						Program.Log("SearchSMPWindow --- return true");
@@ -284,9 +281,8 @@ namespace swanbrowser {
 
 
 		private bool CheckSmpStatus() {
-			String udpMsg = "GET";
 			System.Net.Sockets.UdpClient udpClient = new System.Net.Sockets.UdpClient();
-			byte[] contents = Encoding.ASCII.GetBytes(udpMsg);
+			byte[] contents = Encoding.ASCII.GetBytes("GET");
 			udpClient.Send(contents, contents.Length, "127.255.255.254", 4446);
 			udpClient.Close();
 			Program.Log("CheckSmpStatus --- send");
