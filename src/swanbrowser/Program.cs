@@ -278,15 +278,15 @@ namespace swanbrowser
                         case "addrbar":
                             // addrbar is on unless its value contains "false"; the other flags are
                             // off unless their value contains "true".
-                            useAddressBar = (s[1].Trim().IndexOf("false") < 0) ? true : false;
+                            useAddressBar = s[1].Trim().IndexOf("false") < 0;
                             break;
 
                         case "startrdp":
-                            startRemoteDesktop = (s[1].Trim().IndexOf("true") < 0) ? false : true;
+                            startRemoteDesktop = 0 <= s[1].Trim().IndexOf("true");
                             break;
 
                         case "wolrdp":
-                            wolRemoteDesktop = (s[1].Trim().IndexOf("true") < 0) ? false : true;
+                            wolRemoteDesktop = 0 <= s[1].Trim().IndexOf("true");
                             break;
 
                         case "autordp":
@@ -294,15 +294,15 @@ namespace swanbrowser
                             break;
 
                         case "rdpwinfocus":
-                            setRDPWindowFocus = (s[1].Trim().IndexOf("true") < 0) ? false : true;
+                            setRDPWindowFocus = 0 <= s[1].Trim().IndexOf("true");
                             break;
 
                         case "debug":
-                            useDebugLog = (s[1].Trim().IndexOf("true") < 0) ? false : true;
+                            useDebugLog = 0 <= s[1].Trim().IndexOf("true");
                             break;
 
                         case "consoleredirect":
-                            javaConsoleRedirect = (s[1].Trim().IndexOf("true") < 0) ? false : true;
+                            javaConsoleRedirect = 0 <= s[1].Trim().IndexOf("true");
                             break;
 
                         case "consolefile":
