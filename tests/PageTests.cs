@@ -78,9 +78,13 @@ namespace swanbrowser.Tests {
 
 		static string WaitForLine(string file, string text) {
 			for (int ix = 0; ix < 100; ix++) {
-				foreach (string line in File.ReadAllLines(file)) {
-					if (0 <= line.IndexOf(text))
-						return line;
+				// Shared for writing: otherwise Mono refuses the program's own append while this process reads the file.
+				using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) {
+					string line;
+					while ((line = reader.ReadLine()) != null) {
+						if (0 <= line.IndexOf(text))
+							return line;
+					}
 				}
 				Thread.Sleep(100);
 			}
